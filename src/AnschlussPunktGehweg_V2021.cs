@@ -119,7 +119,7 @@ namespace Subassembly {
                 {
                     // The message includes the compiler errors, so a broken template shows why it
                     // failed.
-                    throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + System.Environment.NewLine + string.Join(System.Environment.NewLine, System.Linq.Enumerable.Cast<System.CodeDom.Compiler.CompilerError>(results.Errors)));
                 }
             }
             finally
