@@ -82,10 +82,10 @@ namespace Subassembly {
             try
             {
                 var dll = System.Reflection.Assembly.LoadFrom(dllFile);
-                string modelClasssType = "Autodesk.SubassemblyComposer.CivilRuntime.AnschlussPunktGehweg_V2021";
+                string modelClassType = "Autodesk.SubassemblyComposer.CivilRuntime.AnschlussPunktGehweg_V2021";
                 // Passing true makes GetType throw if the type is missing, rather than return
                 // null.
-                var type = dll.GetType(modelClasssType, true);
+                var type = dll.GetType(modelClassType, true);
 
 
                 _DrawMethod = type.GetMethod("Draw");
