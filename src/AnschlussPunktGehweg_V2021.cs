@@ -98,6 +98,7 @@ namespace Subassembly {
             }
             catch (Exception ex)
             {
+                throw new ApplicationException("Failed to load the proxy from " + dllFile + "!", ex);
             }
 
         }

@@ -91,6 +91,11 @@ namespace Tests
             Assert.Matches(@"Failed to compile assembly from source!\r?\n.*: error CS1002:", output);
             Assert.False(File.Exists(Path.Combine(folder, ProxyDll)));
 
+            // A proxy DLL without the proxy type fails with the load's cause.
+            output = Run(NewFolder(Template.Replace("CivilRuntime", "Runtime")), out exitCode);
+            Assert.NotEqual(0, exitCode);
+            Assert.Contains("TypeLoadException", output);
+
             // A proxy DLL that is there without its template is left unloaded.
             folder = NewFolder(Template);
             Run(folder);
